@@ -1147,7 +1147,7 @@ namespace Minonex.Services.w3svc.Backend
 			string basePath = Path.GetFullPath(m_domainfstpath).TrimEnd(new char[1] {'\\'});
 			string fullPath = Path.GetFullPath(combined).TrimEnd(new char[1] {'\\'});
 			if (String.Compare(fullPath, basePath, true) != 0 &&
-				!fullPath.ToUpper().StartsWith(basePath.ToUpper() + @"\"))
+				!fullPath.ToUpper().StartsWith(basePath.ToUpper() + Path.DirectorySeparatorChar))
 			{
 				throw new CatchAllW3SvcException(Localize("MSGID_WVH_1A0BCDD1"));
 			}

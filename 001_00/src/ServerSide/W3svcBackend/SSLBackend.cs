@@ -7,16 +7,10 @@ using System.DirectoryServices;
 using Minonex.Lib;
 
 using Minonex.Lib.Backend;
-using Minonex.Lib.Backend.Configuration.Apache.Ssl;
  
 using Minonex.Lib.WVH;
  
-using UtilitiesDALCommonClass;
-using Utility;
 using Minonex.WVH;
-using Minonex.Services.CERTOBJLib;
-using UtilityInterface;
-using MinonexInterfaces.w3svc;
 using Minonex.Services.w3svc;
 
 
