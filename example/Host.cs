@@ -337,7 +337,7 @@ namespace Minonex.Example
 				case "GetServiceComponentConfig":
 					return new ConfigGetServiceComponentConfig(id => (EDictionary)new Hashtable(ServiceComponent(id).config.map));
 				case "SetServiceComponentConfig":
-					return new ConfigSetServiceComponentConfig((id, dict) => ServiceComponent(id).config.map = new Hashtable((Hashtable)dict));
+					return new ConfigSetServiceComponentConfig((id, dict) => SetMap(ServiceComponent(id).config.map, (Hashtable)dict));
 				case "ListGlobalVirtualServiceComponentUserData":
 					return new ConfigListGlobalVirtualServiceComponentUserData((search, id) => Users(search));
 			}
@@ -347,6 +347,15 @@ namespace Minonex.Example
 		ServiceComponentData ServiceComponent(int id)
 		{
 			return id == m_msdeData.ServiceComponentID ? m_msdeData : m_w3svcData;
+		}
+
+		// In place: the server component's config views share this map.
+		static void SetMap(Hashtable map, Hashtable values)
+		{
+			values = new Hashtable(values);
+			map.Clear();
+			foreach (DictionaryEntry e in values)
+				map[e.Key] = e.Value;
 		}
 
 		VirtualServiceComponentUserData[] Users(SearchObject search)
