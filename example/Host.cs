@@ -205,7 +205,8 @@ namespace Minonex.Example
 			return target;
 		}
 
-		// Changes config items, then hands their names (and the config as it was) to the component's UpdateItems.
+		// Changes config items, then hands their names (and the config as it was) to the component's UpdateItems;
+		// puts the config back when that throws.
 		object SetItems(object target, Hashtable items)
 		{
 			PluginConfig config = (PluginConfig)target.GetType().GetField("config", c_all).GetValue(target);
@@ -216,7 +217,16 @@ namespace Minonex.Example
 			string[] names = new string[items.Count];
 			items.Keys.CopyTo(names, 0);
 			MethodInfo update = target.GetType().GetMethod("UpdateItems", c_all);
-			update.Invoke(target, update.GetParameters().Length == 1 ? new object[] { names } : new object[] { names, old });
+			try
+			{
+				update.Invoke(target, update.GetParameters().Length == 1 ? new object[] { names } : new object[] { names, old });
+			}
+			catch
+			{
+				// a refused change is not kept, as the control panel keeps the config it had
+				SetMap(config.map, old.map);
+				throw;
+			}
 			return "ok";
 		}
 
