@@ -11,6 +11,7 @@ using Minonex.ResourceManager;
 using Minonex.WVH;
 using Minonex.WVH.ServicePlugin;
 using Minonex.WVH.ServiceBackendPlugin;
+using Minonex.Services.w3svc;
 using Minonex.Services.w3svc.Backend;
 using Minonex.Services.MSDE.backend;
 
@@ -142,6 +143,10 @@ namespace Minonex.Example
 				else
 					config[e.Key] = e.Value;
 			}
+			// as the control panel does, every string item of the plug-in's config has a value, "" unless given
+			foreach (PropertyInfo p in typeof(W3SvcVSCConfig).GetProperties())
+				if (p.PropertyType == typeof(string) && !config.ContainsKey(p.Name))
+					config[p.Name] = "";
 			site.Data.Name = name;
 			site.Data.OUID = new OUID(m_nextId++);
 			site.Data.ShortName = site["short"];
