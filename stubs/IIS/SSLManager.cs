@@ -161,6 +161,12 @@ namespace SSL
 			}
 		}
 
+		// Empties the store of a new site: what an earlier site of that index left there is not the new one's.
+		internal static void ClearStore(int index)
+		{
+			Directory.Delete(new SSLManager(null, index).Store, true);
+		}
+
 		// Puts a certificate and its key into the store; its thumbprint.
 		internal byte[] Install(string crt, string key)
 		{

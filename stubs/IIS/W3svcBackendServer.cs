@@ -148,7 +148,8 @@ namespace Minonex.Services.w3svc
 				Metabase.Set(key, "AppPoolId", pool);
 		}
 
-		// A new site: bindings checked, next free index, home and log folders, default custom errors and log schedule.
+		// A new site: bindings checked, next free index, home and log folders, an empty certificate store, default custom
+		// errors and log schedule.
 		static string NewSite(Hashtable ht, ArrayList bindings, string pool)
 		{
 			foreach (string binding in bindings)
@@ -160,6 +161,7 @@ namespace Minonex.Services.w3svc
 			string logDir = ht["IISLogDir"] + @"\W3SVC" + site;
 			LocalFiles.EnsureDir(home);
 			LocalFiles.EnsureDir(logDir);
+			SSL.SSLManager.ClearStore(index);
 			Store(site, ht);
 			Metabase.Set(site, "KeyType", "IIsWebServer");
 			Metabase.Set(site, "ServerComment", ht["SiteName"]);
