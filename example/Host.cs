@@ -279,6 +279,9 @@ namespace Minonex.Example
 
 		object Convert(string arg, Type type)
 		{
+			// @file: the file's text (a certificate, say), as it is the file's bytes for byte[]
+			if (type == typeof(string) && arg.StartsWith("@") && File.Exists(arg.Substring(1)))
+				return File.ReadAllText(arg.Substring(1));
 			if (type == typeof(string) || type == typeof(object))
 				return arg;
 			if (type == typeof(byte[]))
@@ -290,7 +293,7 @@ namespace Minonex.Example
 				Hashtable ht = new Hashtable();
 				foreach (string pair in arg.Split(';'))
 					if (pair.Contains("="))
-						ht[pair.Substring(0, pair.IndexOf('='))] = pair.Substring(pair.IndexOf('=') + 1);
+						ht[pair.Substring(0, pair.IndexOf('='))] = Value(pair.Substring(pair.IndexOf('=') + 1));
 				return type == typeof(EDictionary) ? (object)(EDictionary)ht : ht;
 			}
 			if (type == typeof(QuotaData[]))
@@ -300,6 +303,13 @@ namespace Minonex.Example
 				return new QuotaData[] { quota };
 			}
 			return System.Convert.ChangeType(arg, type);
+		}
+
+		// a dictionary value: a list of whole numbers ("2024,1,31,0,0,0", as certificate times are) is an int[]
+		static object Value(string value)
+		{
+			string[] parts = value.Split(',');
+			return parts.Length > 1 && Array.TrueForAll(parts, p => int.TryParse(p, out _)) ? (object)Array.ConvertAll(parts, int.Parse) : value;
 		}
 
 		static byte[] Hex(string hex)
