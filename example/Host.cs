@@ -11,6 +11,7 @@ using Minonex.ResourceManager;
 using Minonex.WVH;
 using Minonex.WVH.ServicePlugin;
 using Minonex.WVH.ServiceBackendPlugin;
+using Minonex.Services.w3svc;
 using Minonex.Services.w3svc.Backend;
 using Minonex.Services.MSDE.backend;
 
@@ -142,6 +143,10 @@ namespace Minonex.Example
 				else
 					config[e.Key] = e.Value;
 			}
+			// as the control panel does, every string item of the plug-in's config has a value, "" unless given
+			foreach (PropertyInfo p in typeof(W3SvcVSCConfig).GetProperties())
+				if (p.PropertyType == typeof(string) && !config.ContainsKey(p.Name))
+					config[p.Name] = "";
 			site.Data.Name = name;
 			site.Data.OUID = new OUID(m_nextId++);
 			site.Data.ShortName = site["short"];
@@ -205,7 +210,8 @@ namespace Minonex.Example
 			return target;
 		}
 
-		// Changes config items, then hands their names (and the config as it was) to the component's UpdateItems.
+		// Changes config items, then hands their names (and the config as it was) to the component's UpdateItems;
+		// puts the config back when that throws.
 		object SetItems(object target, Hashtable items)
 		{
 			PluginConfig config = (PluginConfig)target.GetType().GetField("config", c_all).GetValue(target);
@@ -216,7 +222,16 @@ namespace Minonex.Example
 			string[] names = new string[items.Count];
 			items.Keys.CopyTo(names, 0);
 			MethodInfo update = target.GetType().GetMethod("UpdateItems", c_all);
-			update.Invoke(target, update.GetParameters().Length == 1 ? new object[] { names } : new object[] { names, old });
+			try
+			{
+				update.Invoke(target, update.GetParameters().Length == 1 ? new object[] { names } : new object[] { names, old });
+			}
+			catch
+			{
+				// a refused change is not kept, as the control panel keeps the config it had
+				SetMap(config.map, old.map);
+				throw;
+			}
 			return "ok";
 		}
 
@@ -264,6 +279,9 @@ namespace Minonex.Example
 
 		object Convert(string arg, Type type)
 		{
+			// @file: the file's text (a certificate, say), as it is the file's bytes for byte[]
+			if (type == typeof(string) && arg.StartsWith("@") && File.Exists(arg.Substring(1)))
+				return File.ReadAllText(arg.Substring(1));
 			if (type == typeof(string) || type == typeof(object))
 				return arg;
 			if (type == typeof(byte[]))
@@ -275,7 +293,7 @@ namespace Minonex.Example
 				Hashtable ht = new Hashtable();
 				foreach (string pair in arg.Split(';'))
 					if (pair.Contains("="))
-						ht[pair.Substring(0, pair.IndexOf('='))] = pair.Substring(pair.IndexOf('=') + 1);
+						ht[pair.Substring(0, pair.IndexOf('='))] = Value(pair.Substring(pair.IndexOf('=') + 1));
 				return type == typeof(EDictionary) ? (object)(EDictionary)ht : ht;
 			}
 			if (type == typeof(QuotaData[]))
@@ -285,6 +303,13 @@ namespace Minonex.Example
 				return new QuotaData[] { quota };
 			}
 			return System.Convert.ChangeType(arg, type);
+		}
+
+		// a dictionary value: a list of whole numbers ("2024,1,31,0,0,0", as certificate times are) is an int[]
+		static object Value(string value)
+		{
+			string[] parts = value.Split(',');
+			return parts.Length > 1 && Array.TrueForAll(parts, p => int.TryParse(p, out _)) ? (object)Array.ConvertAll(parts, int.Parse) : value;
 		}
 
 		static byte[] Hex(string hex)
@@ -337,7 +362,7 @@ namespace Minonex.Example
 				case "GetServiceComponentConfig":
 					return new ConfigGetServiceComponentConfig(id => (EDictionary)new Hashtable(ServiceComponent(id).config.map));
 				case "SetServiceComponentConfig":
-					return new ConfigSetServiceComponentConfig((id, dict) => ServiceComponent(id).config.map = new Hashtable((Hashtable)dict));
+					return new ConfigSetServiceComponentConfig((id, dict) => SetMap(ServiceComponent(id).config.map, (Hashtable)dict));
 				case "ListGlobalVirtualServiceComponentUserData":
 					return new ConfigListGlobalVirtualServiceComponentUserData((search, id) => Users(search));
 			}
@@ -347,6 +372,15 @@ namespace Minonex.Example
 		ServiceComponentData ServiceComponent(int id)
 		{
 			return id == m_msdeData.ServiceComponentID ? m_msdeData : m_w3svcData;
+		}
+
+		// In place: the server component's config views share this map.
+		static void SetMap(Hashtable map, Hashtable values)
+		{
+			values = new Hashtable(values);
+			map.Clear();
+			foreach (DictionaryEntry e in values)
+				map[e.Key] = e.Value;
 		}
 
 		VirtualServiceComponentUserData[] Users(SearchObject search)
