@@ -112,10 +112,11 @@ namespace Minonex.Example
 			sci.config.map = items;
 			ServiceComponentInstanceData msdeSci = new ServiceComponentInstanceData();
 			msdeSci.ServerName = name;
-			m_targets["sc"] = new W3SVCServiceComponent(m_w3svcData, null);
-			m_targets["sci"] = new W3SVCServiceComponentInstance(sci);
-			m_targets["msde-sc"] = new MSDEServiceComponent(m_msdeData, null);
-			m_targets["msde-sci"] = new MSDEServiceComponentInstance(msdeSci);
+			// as the control panel does, a server component is made from its data for each call
+			m_targets["sc"] = (Func<object>)(() => new W3SVCServiceComponent(m_w3svcData, null));
+			m_targets["sci"] = (Func<object>)(() => new W3SVCServiceComponentInstance(sci));
+			m_targets["msde-sc"] = (Func<object>)(() => new MSDEServiceComponent(m_msdeData, null));
+			m_targets["msde-sci"] = (Func<object>)(() => new MSDEServiceComponentInstance(msdeSci));
 			return "server " + name;
 		}
 
@@ -199,7 +200,7 @@ namespace Minonex.Example
 			else if (name == "user")
 				target = m_site == null || m_site.Users.Count == 0 ? null : m_site.Users[m_site.Users.Count - 1];
 			else
-				target = m_targets[name];
+				target = m_targets[name] is Func<object> make ? make() : null;
 			if (target == null)
 				throw new ArgumentException("no " + name + " yet");
 			return target;
