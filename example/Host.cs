@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using Microsoft.Win32;
@@ -265,6 +266,8 @@ namespace Minonex.Example
 
 		object Convert(string arg, Type type)
 		{
+			if (type == typeof(string) && arg.StartsWith("@"))
+				return File.ReadAllText(arg.Substring(1));
 			if (type == typeof(string) || type == typeof(object))
 				return arg;
 			if (type == typeof(byte[]))
@@ -276,7 +279,7 @@ namespace Minonex.Example
 				Hashtable ht = new Hashtable();
 				foreach (string pair in arg.Split(';'))
 					if (pair.Contains("="))
-						ht[pair.Substring(0, pair.IndexOf('='))] = pair.Substring(pair.IndexOf('=') + 1);
+						ht[pair.Substring(0, pair.IndexOf('='))] = Value(pair.Substring(pair.IndexOf('=') + 1));
 				return type == typeof(EDictionary) ? (object)(EDictionary)ht : ht;
 			}
 			if (type == typeof(QuotaData[]))
@@ -286,6 +289,16 @@ namespace Minonex.Example
 				return new QuotaData[] { quota };
 			}
 			return System.Convert.ChangeType(arg, type);
+		}
+
+		// a dictionary's value: whole numbers separated by commas (a date as y,m,d,h,min,s) become int[], the rest stays a string
+		static object Value(string value)
+		{
+			string[] parts = value.Split(',');
+			int n;
+			if (parts.Length > 1 && parts.All(p => int.TryParse(p, out n)))
+				return Array.ConvertAll(parts, int.Parse);
+			return value;
 		}
 
 		static byte[] Hex(string hex)
