@@ -40,6 +40,8 @@ namespace Minonex.Example
 			m_installPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
 			SetRegistry("InstallPath", m_installPath);
 			Directory.CreateDirectory(Path.Combine(m_installPath, "ASPComponents"));
+			// drive C: (c:\w3svc.dat of the statistics simulator): under MONO_IOMAP=all, c:/ below the working directory
+			Directory.CreateDirectory("c:");
 			m_w3svcData.ServiceComponentID = 1;
 			m_msdeData.ServiceComponentID = 2;
 			PluginHost.Resolver = Resolve;
