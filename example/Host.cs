@@ -40,6 +40,8 @@ namespace Minonex.Example
 			m_installPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
 			SetRegistry("InstallPath", m_installPath);
 			Directory.CreateDirectory(Path.Combine(m_installPath, "ASPComponents"));
+			// drive C: (c:\w3svc.dat of the statistics simulator): under MONO_IOMAP=all, c:/ below the working directory
+			Directory.CreateDirectory("c:");
 			m_w3svcData.ServiceComponentID = 1;
 			m_msdeData.ServiceComponentID = 2;
 			PluginHost.Resolver = Resolve;
@@ -113,10 +115,11 @@ namespace Minonex.Example
 			sci.config.map = items;
 			ServiceComponentInstanceData msdeSci = new ServiceComponentInstanceData();
 			msdeSci.ServerName = name;
-			m_targets["sc"] = new W3SVCServiceComponent(m_w3svcData, null);
-			m_targets["sci"] = new W3SVCServiceComponentInstance(sci);
-			m_targets["msde-sc"] = new MSDEServiceComponent(m_msdeData, null);
-			m_targets["msde-sci"] = new MSDEServiceComponentInstance(msdeSci);
+			// as the control panel does, a server component is made from its data for each call
+			m_targets["sc"] = (Func<object>)(() => new W3SVCServiceComponent(m_w3svcData, null));
+			m_targets["sci"] = (Func<object>)(() => new W3SVCServiceComponentInstance(sci));
+			m_targets["msde-sc"] = (Func<object>)(() => new MSDEServiceComponent(m_msdeData, null));
+			m_targets["msde-sci"] = (Func<object>)(() => new MSDEServiceComponentInstance(msdeSci));
 			return "server " + name;
 		}
 
@@ -204,7 +207,7 @@ namespace Minonex.Example
 			else if (name == "user")
 				target = m_site == null || m_site.Users.Count == 0 ? null : m_site.Users[m_site.Users.Count - 1];
 			else
-				target = m_targets[name];
+				target = m_targets[name] is Func<object> make ? make() : null;
 			if (target == null)
 				throw new ArgumentException("no " + name + " yet");
 			return target;
