@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using Minonex.Example;
 using Xunit;
@@ -34,6 +35,20 @@ namespace Backend.Tests
 			catch (TargetInvocationException e)
 			{
 				throw e.InnerException;
+			}
+		}
+
+		public static void OpenSsl(string args, string dir = null)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("openssl", args);
+			info.WorkingDirectory = dir ?? "";
+			info.UseShellExecute = false;
+			info.RedirectStandardError = true;
+			using (Process p = Process.Start(info))
+			{
+				p.StandardError.ReadToEnd();
+				p.WaitForExit();
+				Assert.Equal(0, p.ExitCode);
 			}
 		}
 

@@ -203,28 +203,14 @@ namespace Backend.Tests
 			Assert.Equal(1234L, ((Hashtable)map[c_site])["BytesSent"]);
 		}
 
-		static void OpenSSL(string dir, string args)
-		{
-			ProcessStartInfo info = new ProcessStartInfo("openssl", args);
-			info.WorkingDirectory = dir;
-			info.UseShellExecute = false;
-			info.RedirectStandardError = true;
-			using (Process p = Process.Start(info))
-			{
-				p.StandardError.ReadToEnd();
-				p.WaitForExit();
-				Assert.Equal(0, p.ExitCode);
-			}
-		}
-
 		[Fact]
 		public void DefaultSiteSSLRound()
 		{
 			string dir = "/tmp/backend-tests/srv-ca", ca = "CA" + Guid.NewGuid().ToString("N");
 			Directory.CreateDirectory(dir);
 			File.WriteAllText(dir + "/site.csr", (string)Run("call sci SSLGenerateRequest \"CountryCode=US;City=Sunnyvale;Company=Srv Inc;CommonName=ssl.srv.test\" " + c_dflt));
-			OpenSSL(dir, "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=" + ca + " -keyout ca.key -out ca.crt");
-			OpenSSL(dir, "x509 -req -in site.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 1 -out site.crt");
+			OpenSsl("req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=" + ca + " -keyout ca.key -out ca.crt", dir);
+			OpenSsl("x509 -req -in site.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 1 -out site.crt", dir);
 			Run("call sci SSLInstallCertForSite @" + dir + "/site.crt " + c_dflt);
 			string id = ((Hashtable)(EDictionary)Run("call sci SSLEnumerateCertificateForSite")).Cast<DictionaryEntry>()
 				.Single(e => ((W3SVCSSLCertificate)e.Value).Issuer == ca).Key.ToString();

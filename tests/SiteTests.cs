@@ -350,19 +350,6 @@ namespace Backend.Tests
 			Assert.Equal(0, Cfg("CurrentSubDomainCount"));
 		}
 
-		static void OpenSsl(string args)
-		{
-			ProcessStartInfo info = new ProcessStartInfo("openssl", args);
-			info.UseShellExecute = false;
-			info.RedirectStandardError = true;
-			using (Process p = Process.Start(info))
-			{
-				p.StandardError.ReadToEnd();
-				p.WaitForExit();
-				Assert.Equal(0, p.ExitCode);
-			}
-		}
-
 		// job 21
 		[Fact]
 		public void ACertificateIsRequestedInstalledAssignedRemovedAndUninstalled()
