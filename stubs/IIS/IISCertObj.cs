@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using Minonex.Lib.Backend;
 using SSL;
+using Minonex.Services.w3svc;
 
 namespace CERTOBJLib
 {
@@ -18,7 +19,7 @@ namespace CERTOBJLib
 			SSLManager manager = Manager();
 			string crt = manager.CertFile((byte[])manager.GetSiteCertInfo()["KeyId"]);
 			SSLManager.OpenSSL("pkcs12 -export -in " + SSLManager.Quote(crt) + " -inkey " + SSLManager.Quote(Path.ChangeExtension(crt, ".key"))
-				+ " -out " + SSLManager.Quote(SSLManager.UnixPath(pfxPath)) + " -passout env:SSL_PASSWORD", password);
+				+ " -out " + SSLManager.Quote(LocalFiles.Local(pfxPath)) + " -passout env:SSL_PASSWORD", password);
 			ActionLog.Info("SSL: certificate of " + InstanceName + " exported to " + pfxPath);
 		}
 
@@ -26,7 +27,7 @@ namespace CERTOBJLib
 		public void Import(string pfxPath, string password, bool allowExport, bool overwrite)
 		{
 			SSLManager manager = Manager();
-			string pfx = SSLManager.Quote(SSLManager.UnixPath(pfxPath));
+			string pfx = SSLManager.Quote(LocalFiles.Local(pfxPath));
 			string crt = Path.Combine(manager.Store, "import.crt"), key = Path.Combine(manager.Store, "import.key");
 			try
 			{

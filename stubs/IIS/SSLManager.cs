@@ -75,7 +75,7 @@ namespace SSL
 				File.Delete(crt);
 			}
 			File.Delete(pending);
-			File.WriteAllText(UnixPath(path), pemText);
+			File.WriteAllText(LocalFiles.Local(path), pemText);
 		}
 
 		// certId (the thumbprint in hex) -> the certificate's properties, for every certificate in the site's store.
@@ -119,8 +119,8 @@ namespace SSL
 				RemoveCertFromSite();
 			File.Delete(crt);
 			File.Delete(Path.ChangeExtension(crt, ".key"));
-			if (path != null && File.Exists(UnixPath(path)))
-				File.Delete(UnixPath(path));
+			if (path != null && File.Exists(LocalFiles.Local(path)))
+				File.Delete(LocalFiles.Local(path));
 			ActionLog.Info("SSL: certificate " + Hex(keyId) + " uninstalled from " + Name);
 		}
 
@@ -215,7 +215,7 @@ namespace SSL
 				string install = key == null ? null : key.GetValue("InstallPath") as string;
 				if (string.IsNullOrEmpty(install))
 					throw new Exception(@"SSLManager: the registry value HKLM\" + Minonex.WVH.Constants.SDPKEY + @"\InstallPath is not set");
-				string store = Path.Combine(UnixPath(install), "SSL", m_index.ToString());
+				string store = Path.Combine(LocalFiles.Local(install), "SSL", m_index.ToString());
 				Directory.CreateDirectory(store);
 				return store;
 			}
@@ -296,11 +296,6 @@ namespace SSL
 		internal static string Quote(string path)
 		{
 			return "\"" + path + "\"";
-		}
-
-		internal static string UnixPath(string path)
-		{
-			return path.Replace('\\', '/');
 		}
 
 		static string Hex(byte[] bytes)
