@@ -295,20 +295,26 @@ namespace Backend.Tests
 		[Fact]
 		public void TheLogScheduleIsSetAndRead()
 		{
-			string site = NewSite("sitelog");
+			string other = NewSite("sitelogother"), site = NewSite("sitelog");
 			Run("call vsc SetLogSchedule " + site + " 3 5");
 			Assert.Equal(5242880, Meta(site, "LogFileTruncateSize"));
 			Assert.Equal(3, Run("call vsc GetLogSchedule " + site));
 			Assert.Equal(5, Run("call vsc GetLogFileSize " + site));
+			Assert.IsType<CatchAllW3SvcException>(Error("call vsc SetLogSchedule " + other + " 3 5"));
 		}
 
 		// job 20
 		[Fact]
 		public void SubDomainsAreCreatedListedEditedAndDeleted()
 		{
+			string other = NewSite("sitesubother");
 			NewSite("sitesub", "MaxSubDomains=1");
 			Run("call vsc CreateSubDomain Name=news");
 			string sub = (string)Cfg("SubDomainList");
+			Assert.IsType<InvalidSubDomainException>(Error("call vsc EditSubDomain MetaIndex=" + other + ";HomeDir=Inetpub/wwwroot/news"));
+			Assert.IsType<InvalidSubDomainException>(Error("call vsc DeleteSubDomain " + other));
+			Assert.Equal(other, new w3svcBackendServer().GetSiteIndex("sitesubother.site.test").ToString());
+			Assert.Equal(1, Cfg("CurrentSubDomainCount"));
 			Assert.Equal("news.sitesub.site.test", Items("call vsc ListSubDomains", "Name"));
 			Assert.Equal(@"\Inetpub\wwwroot\news", Dict("call vsc GetSubDomainInfo " + sub)["HomeDir"]);
 			Assert.IsType<CatchAllW3SvcException>(Error("call vsc EditSubDomain MetaIndex=" + sub + ";HomeDir=Inetpub/wwwroot/missing"));
@@ -387,6 +393,12 @@ namespace Backend.Tests
 			Assert.Equal("index.htm,default.asp", Meta("1/root/siteother.site.test", "DefaultDoc"));
 			Run("call vsc UpdateW3svcConfig default.asp Del");
 			Assert.Equal("index.htm", Meta(site + "/root", "DefaultDoc"));
+			Run("call vsc UpdateW3svcConfig default.aspx Add");
+			Run("call vsc UpdateW3svcConfig default.asp Add");
+			Run("call vsc UpdateW3svcConfig index.htm Del");
+			Assert.Equal("default.aspx,default.asp", Meta(site + "/root", "DefaultDoc"));
+			Run("call vsc UpdateW3svcConfig default.asp Del");
+			Assert.Equal("default.aspx", Meta(site + "/root", "DefaultDoc"));
 			Run("event CapBandwidth");
 			Assert.Equal("/bwlimit.htm", Meta(site + "/root", "HttpRedirect"));
 			Run("event UncapBandwidth");

@@ -62,7 +62,7 @@ namespace Minonex.Services.w3svc.Backend
 			string strRootSite = m_w3svcPath + '/' + 1.ToString() + '/' + "ROOT" + '/' + m_site.Name;
 			if (Operation == "Add")
 			{
-				if (config.DefaultDocument.IndexOf(ConfigValue,0).Equals(-1))
+				if (Array.IndexOf(config.DefaultDocument.Split(','), ConfigValue).Equals(-1))
 				{
 					config.DefaultDocument = config.DefaultDocument + ',' + ConfigValue.ToString();
 					nvp.Add("DefaultDoc",config.DefaultDocument);
@@ -72,9 +72,9 @@ namespace Minonex.Services.w3svc.Backend
 			}
 			if (Operation == "Del")
 			{
-				if (!config.DefaultDocument.IndexOf(ConfigValue,0).Equals(-1))
+				if (!Array.IndexOf(config.DefaultDocument.Split(','), ConfigValue).Equals(-1))
 				{
-					config.DefaultDocument = config.DefaultDocument.ToString().Replace("," + ConfigValue.ToString(),"");
+					config.DefaultDocument = ("," + config.DefaultDocument + ",").Replace("," + ConfigValue.ToString() + ",", ",").Trim(',');
 					nvp.Add("DefaultDoc",config.DefaultDocument);
 					m_eblib_RemoteObject.SetMetaProperties(strSite,nvp);
 					m_eblib_RemoteObject.SetMetaProperties(strRootSite,nvp);
@@ -1561,6 +1561,8 @@ namespace Minonex.Services.w3svc.Backend
 		[SvcMethod(UpdateMode.Full)]
 			public void SetLogSchedule(int intSiteIndex, int intLogFilePeriod, int intFileSize)
 		{
+			if (intSiteIndex != config.Index && !GetSubDomainsList(config.SubDomainList).Contains(intSiteIndex.ToString()))
+				throw new CatchAllW3SvcException("Site " + intSiteIndex + " does not belong to " + m_site.Name);
 			string strSite = m_w3svcPath + '/' + intSiteIndex.ToString();
 			Hashtable nvp = new Hashtable();
 			nvp.Add("LogFilePeriod", intLogFilePeriod);
@@ -1627,6 +1629,8 @@ namespace Minonex.Services.w3svc.Backend
 			public void EditSubDomain(Minonex.Lib.WVH.EDictionary data)
 		{
 			SubDomainInfo subinfo = (SubDomainInfo) EDictionary.EDictionary2Class(data, new SubDomainInfo());
+			if (!GetSubDomainsList(config.SubDomainList).Contains(subinfo.MetaIndex))
+				throw new InvalidSubDomainException("Invalid index specified for the subdomain : " + subinfo.MetaIndex);
 
 			try
 			{
@@ -1789,6 +1793,8 @@ namespace Minonex.Services.w3svc.Backend
 		[SvcMethod(UpdateMode.Full)]
 			public void DeleteSubDomain(string metaid)
 		{
+			if (!GetSubDomainsList(config.SubDomainList).Contains(metaid))
+				throw new InvalidSubDomainException("Invalid index specified for the subdomain : " + metaid);
 			if (DeletedSubDomain != null)
 			{
 				DeletedSubDomain(Convert.ToInt32(metaid));
