@@ -7,7 +7,9 @@ using Microsoft.Win32;
 using Minonex.Lib.Backend;
 using Minonex.Lib.WVH;
 using Minonex.Services.w3svc;
+using Minonex.Services.w3svc.Backend;
 using Minonex.WVH;
+using Minonex.WVH.ServiceBackendPlugin;
 using MinonexBackendLib;
 using Xunit;
 using static Backend.Tests.HostFixture;
@@ -246,6 +248,9 @@ namespace Backend.Tests
 			Assert.Equal(true, Run("call sci removeStandardComponent srv1.dll"));
 			Assert.False(File.Exists(Component("srv1.dll")));
 			Assert.Equal(false, Run("call sci removeStandardComponent srv1.dll"));
+			W3SVCServiceComponentInstance sci = new W3SVCServiceComponentInstance(new ServiceComponentInstanceData { ServerName = "web1.example.test" });
+			Assert.Equal("srv4.dll", sci.uploadStandardComponent(new byte[] { 0x4D, 0x5A }, "srv4.dll"));
+			Assert.True(sci.removeStandardComponent("srv4.dll"));
 		}
 
 		[Fact]

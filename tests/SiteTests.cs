@@ -150,6 +150,9 @@ namespace Backend.Tests
 			Assert.False((bool)Run("call vsc GetRequiresSSLFlag"));
 			Assert.Equal("", Meta(site, "SecureBindings"));
 			Assert.Equal("http://sitedefssl.site.test", Cfg("URL"));
+			W3SVCSSLCertificate cert = Assert.IsType<W3SVCSSLCertificate>(Assert.Single(Dict("call vsc SSLEnumerateCertificateForSite").Values));
+			Run("call sci SSLUninstallCertificate " + BitConverter.ToString(cert.KeyId).Replace("-", "") + " sitedefssl.site.test " + site);
+			Assert.Equal("Default Web Site", Dict("call vsc SSLGetSiteCertInfo")["CommonName"]);
 		}
 
 		[Fact]

@@ -320,8 +320,8 @@ namespace Minonex.Services.w3svc.Backend
 			h.Add ("OU", "IT");
 			h.Add ("CN", "Default Web Site");
 			h.Add ("emailAddress", "someone@site.example");
-			SSL.SSLManager sslMgr = new SSL.SSLManager("Default Web Site", 1);
-			sslMgr.AssignOpenSSLDefaultCertificate (1, System.Environment.SystemDirectory, h);
+			SSL.SSLManager sslMgr = new SSL.SSLManager(strOrgName, intSiteIndex);
+			sslMgr.AssignOpenSSLDefaultCertificate (intSiteIndex, System.Environment.SystemDirectory, h);
 		}
 
 		#endregion SSL
@@ -370,6 +370,7 @@ namespace Minonex.Services.w3svc.Backend
 				throw new CatchAllW3SvcException("The Save As field contains invalid charaters.");
 
 			string installFolder;
+			pathkey = Registry.LocalMachine.OpenSubKey(Minonex.WVH.Constants.SDPKEY, false);
 			installFolder = (string)pathkey.GetValue("InstallPath");
 			installFolder += "\\ASPComponents";
 			pathkey.Close();
@@ -425,6 +426,7 @@ namespace Minonex.Services.w3svc.Backend
 				return false;
 
 			string installFolder;
+			pathkey = Registry.LocalMachine.OpenSubKey(Minonex.WVH.Constants.SDPKEY, false);
 			installFolder = (string)pathkey.GetValue("InstallPath");
 			installFolder += "\\ASPComponents";
 			pathkey.Close();
