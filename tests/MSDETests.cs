@@ -113,7 +113,23 @@ namespace Backend.Tests
 			Run("call msde Import " + folder);
 			using (SqlConnection conn = Open("data_msde_test"))
 				Assert.Equal(7, new SqlCommand("SELECT id FROM t", conn).ExecuteScalar());
+			Assert.Equal(3201, Assert.IsType<SqlException>(Error("call msde Export " + c_root + "no-such-folder")).Number);
+			Assert.Equal(3201, Assert.IsType<SqlException>(Error("call msde Import " + c_root + "no-such-folder")).Number);
 			// Import KILLs the pooled connections idle in the database, as on SQL Server: don't hand them to other tests
+			SqlConnection.ClearAllPools();
+		}
+
+		[Fact]
+		public void ImportFailsWhenTheSiteAdminGetsNoAccess()
+		{
+			Site("owner.msde.test");
+			string folder = c_root + "export-owner";
+			Directory.CreateDirectory(folder);
+			Run("call msde Export " + folder);
+			Run("call vsc Destroy");
+			Run("call msde Destroy");
+			Site("owner.msde.test", "admin=new_owner");
+			Assert.Equal(15008, Assert.IsType<SqlException>(Error("call msde Import " + folder)).Number);
 			SqlConnection.ClearAllPools();
 		}
 	}

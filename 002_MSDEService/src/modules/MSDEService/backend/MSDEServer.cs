@@ -260,7 +260,9 @@ namespace Minonex.Services.MSDE.backend
 			catch (Exception e)
 			{
 				Minonex.Lib.Backend.ActionLog.Info(e.Message);			
-				
+				// 15023: the restored database already holds the anonymous user
+				if (!(e is SqlException) || ((SqlException)e).Number != 15023)
+					throw e;
 			}
 			finally
 			{

@@ -165,7 +165,8 @@ namespace Minonex.Services.MSDE.backend
 			}
 			catch (Exception e)
 			{
-				ActionLog.Warn("Unable to export file system data. Error: ", e.Message);
+				ActionLog.Warn("Unable to export file system data. Error: {0}", e.Message);
+				throw;
 			}
 			finally
 			{
@@ -197,7 +198,8 @@ namespace Minonex.Services.MSDE.backend
 			}
 			catch (Exception e)
 			{
-				ActionLog.Warn("Unable to import file system data. Error: ", e.Message);
+				ActionLog.Warn("Unable to import file system data. Error: {0}", e.Message);
+				throw;
 			}
 			finally
 			{
