@@ -18,7 +18,7 @@ namespace Minonex.WVH.ServiceBackendPlugin
 
 	public enum ExecutionTimeoutType
 	{
-		Medium, medium = Medium, Long, Max
+		Medium, Long, Max
 	}
 
 	[AttributeUsage(AttributeTargets.Method)]

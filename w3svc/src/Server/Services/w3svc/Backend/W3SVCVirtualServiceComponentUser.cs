@@ -31,7 +31,7 @@ namespace Minonex.Services.w3svc.Backend
             userName = userData.UserName;
             siteName = data.SiteName;
             shortSiteName = userData.OUName;
-            homedir = HomeDirectory.Invoke();
+            homedir = HomeDirectory();
             UserID = userData.UserID.ID;
             if (Minonex.WVH.Constants.APPLIANCE_MODE)
             {
@@ -55,12 +55,11 @@ namespace Minonex.Services.w3svc.Backend
         {
             try
             {
-                ActionLog.Info("Provisioning w3svc to user {0} " + userName, new string[0]);
+                ActionLog.Info("Provisioning w3svc to user {0} " + userName);
                 Hashtable ht = new Hashtable();
-                string RootDir = homedir;
                 config.AnonymousUserName = vscConfig.AnonymousUserName + "U#" + UserID.ToString();
                 string AnonUserPassword = GenerateRandomPassword();
-                ht.Add("RootDir", RootDir);
+                ht.Add("RootDir", homedir);
                 ht.Add("SiteName", siteName);
                 ht.Add("userName", userName);
                 ht.Add("SiteIndex", vscConfig.Index);
@@ -70,8 +69,8 @@ namespace Minonex.Services.w3svc.Backend
                 ht.Add("PreviewURL", vscConfig.PreviewURL);
                 ht.Add("SiteURL", vscConfig.URL);
                 m_RemoteObject.ProvisionW3SVCUser(ref ht);
-                config.URL = vscConfig.URL + "/" + userName.Split('@')[0].ToString();
-                config.HomeDir = (string)ht[key: "HomeDir"];
+                config.URL = vscConfig.URL + "/" + userName.Split('@')[0];
+                config.HomeDir = (string)ht["HomeDir"];
             }
             catch (Exception e)
             {
@@ -83,8 +82,7 @@ namespace Minonex.Services.w3svc.Backend
             try
             {
                 Hashtable ht = new Hashtable();
-                string RootDir = homedir;
-                ht.Add("RootDir", RootDir);
+                ht.Add("RootDir", homedir);
                 ht.Add("userName", userName);
                 ht.Add("SiteIndex", vscConfig.Index);
                 ht.Add("AnonymousUserName", config.AnonymousUserName);
@@ -92,7 +90,7 @@ namespace Minonex.Services.w3svc.Backend
             }
             catch (Exception e)
             {
-                ActionLog.Warn("w3svc destroy failed: unable to delete web site user: " + e.Message, new string[0]);
+                ActionLog.Warn("w3svc destroy failed: unable to delete web site user: " + e.Message);
             }
 
         }
@@ -113,14 +111,13 @@ namespace Minonex.Services.w3svc.Backend
             m_RemoteObject.StopW3SVCUser(ref ht);
         }
 
-        [ExecutionTimeout(ExecutionTimeoutType.medium)]
+        [ExecutionTimeout(ExecutionTimeoutType.Medium)]
         public override void Export(string datafolderpath)
         {
-            ActionLog.Info("W3svcVirtualServiceComponentUser :: Export called", new string[0]);
+            ActionLog.Info("W3svcVirtualServiceComponentUser :: Export called");
             try
             {
-                string[] splitted = userName.Split('@');
-                string shortname = splitted[0].ToString();
+                string shortname = userName.Split('@')[0];
 
                 string src = string.Format("{0}\\inetpub\\wwwroot\\{1}", homedir, shortname);
                 string dest = string.Format("{0}\\{1}", datafolderpath, c_fs);
@@ -130,18 +127,17 @@ namespace Minonex.Services.w3svc.Backend
             }
             catch (Exception e)
             {
-                ActionLog.Warn("Unable to export file system data. Error: ", new string[] { e.Message });
+                ActionLog.Warn("Unable to export file system data. Error: ", e.Message);
             }
         }
 
-        [ExecutionTimeout(ExecutionTimeoutType.medium)]
+        [ExecutionTimeout(ExecutionTimeoutType.Medium)]
         public override void Import(string datafolderpath)
         {
-            ActionLog.Info("W3svcVirtualServiceComponentUser :: Import called", new string[0]);
+            ActionLog.Info("W3svcVirtualServiceComponentUser :: Import called");
             try
             {
-                string[] splitted = userName.Split('@');
-                string shortname = splitted[0].ToString();
+                string shortname = userName.Split('@')[0];
 
                 string src = string.Format("{0}\\{1}", datafolderpath, c_fs);
                 string dest = string.Format("{0}\\inetpub\\wwwroot\\{1}", homedir, shortname);
@@ -150,7 +146,7 @@ namespace Minonex.Services.w3svc.Backend
             }
             catch (Exception e)
             {
-                ActionLog.Warn("Unable to import file system data. Error: ", new String[] { e.Message });
+                ActionLog.Warn("Unable to import file system data. Error: ", e.Message);
             }
         }
 
@@ -158,23 +154,19 @@ namespace Minonex.Services.w3svc.Backend
         {
             using (RandomNumberGenerator rGen = RandomNumberGenerator.Create())
             {
-                StringBuilder encrypter = new StringBuilder(NextRandom(rGen, int.MaxValue).ToString());
+                StringBuilder sbRandom = new StringBuilder(NextRandom(rGen, int.MaxValue).ToString());
                 int selectedIndex;
 
-                char additionChar1 = 'A';
-                char additionChar2 = '9';
-                char additionChar3 = '$';
+                selectedIndex = NextRandom(rGen, sbRandom.Length);
+                sbRandom.Insert(selectedIndex, 'A');
 
-                selectedIndex = NextRandom(rGen, encrypter.Length);
-                encrypter = encrypter.Insert(selectedIndex, additionChar1);
+                selectedIndex = NextRandom(rGen, sbRandom.Length);
+                sbRandom.Insert(selectedIndex, '9');
 
-                selectedIndex = NextRandom(rGen, encrypter.Length);
-                encrypter = encrypter.Insert(selectedIndex, additionChar2);
+                selectedIndex = NextRandom(rGen, sbRandom.Length);
+                sbRandom.Insert(selectedIndex, '$');
 
-                selectedIndex = NextRandom(rGen, encrypter.Length);
-                encrypter = encrypter.Insert(selectedIndex, additionChar3);
-
-                return encrypter.ToString();
+                return sbRandom.ToString();
             }
         }
 
