@@ -64,14 +64,14 @@ namespace Minonex.Services.MSDE.backend
 		private Hashtable FillHashTable()
 		{
 			Hashtable ht = new Hashtable();
-			ht.Add("homedir", HomeDirectory.Invoke());
+			ht.Add("homedir", HomeDirectory());
 			if (Constants.APPLIANCE_MODE)
 			{
-				ht.Add("AnonymousUserName", Environment.MachineName +"\\"+ AnonymousUserName.Invoke());
+				ht.Add("AnonymousUserName", Environment.MachineName +"\\"+ AnonymousUserName());
 			}
 			else
 			{
-				ht.Add("AnonymousUserName", Environment.GetEnvironmentVariable ("USERDOMAIN") + "\\" + AnonymousUserName.Invoke());
+				ht.Add("AnonymousUserName", Environment.GetEnvironmentVariable ("USERDOMAIN") + "\\" + AnonymousUserName());
 			}
 			ht.Add("AdminUserName", site.AdminUserName);
 			ht.Add("SiteName", site.Name);	
@@ -82,7 +82,7 @@ namespace Minonex.Services.MSDE.backend
 		public override void Provision()
 		{
 			Hashtable ht	 		= FillHashTable();
-			UserData userData 	= GetMainAdminData.Invoke(site.OUID);
+			UserData userData 	= GetMainAdminData(site.OUID);
 			ht.Add("AdminUserPassword", userData.Password);
 			ActionLog.Info("Provisioning MSDE for Organization " + site.Name);
 			server.Provision (ref ht);
@@ -109,7 +109,7 @@ namespace Minonex.Services.MSDE.backend
 		public override void Start()
 		{
 			Hashtable ht	 		= FillHashTable();
-			UserData userData 	= GetMainAdminData.Invoke(site.OUID);
+			UserData userData 	= GetMainAdminData(site.OUID);
 			ht.Add("AdminUserPassword", userData.Password);
 			ActionLog.Info("Starting MSDE for Organization " + site.Name);
 			server.Start(ref ht);
@@ -137,7 +137,7 @@ namespace Minonex.Services.MSDE.backend
 		public Hashtable ListDatabases()
 		{
 			Hashtable ht	 		= new Hashtable();
-			string siteName			= ((OUData)site).Name.Replace(".", "_");		
+			string siteName			= site.Name.Replace(".", "_");		
 			ht.Add(siteName, site.AdminUserName);
 			return ht;
 		}
@@ -154,7 +154,7 @@ namespace Minonex.Services.MSDE.backend
 
 			try
 			{
-				string siteName			= ((OUData)site).Name.Replace(".", "_");
+				string siteName			= site.Name.Replace(".", "_");
 				string backupFile		= string.Format("{0}\\{1}.dat",datafolderpath,siteName);
 				conn.Open();
 
@@ -187,7 +187,7 @@ namespace Minonex.Services.MSDE.backend
 
 			try
 			{
-				string siteName			= ((OUData)site).Name.Replace(".","_");
+				string siteName			= site.Name.Replace(".","_");
 				string backupFile		= string.Format("{0}\\{1}.dat",datafolderpath,siteName);
 				conn.Open ();
 				KillDBProcesses(conn,siteName);
@@ -233,7 +233,7 @@ namespace Minonex.Services.MSDE.backend
 		private void SetDBPermission()
 		{	
 			Hashtable ht	 		= FillHashTable();
-			UserData userData 	= GetMainAdminData.Invoke(site.OUID);			
+			UserData userData 	= GetMainAdminData(site.OUID);			
 			ht.Add("AdminUserPassword", userData.Password);
 			server.SetDBPermission (ht);
 		}
