@@ -59,12 +59,12 @@ namespace Minonex.Services.w3svc.Backend
 			ActionLog.Info("into w3svc update");
 			Hashtable nvp = new Hashtable();
 			string strSite = m_w3svcPath + '/' + m_RemoteObject.GetSiteIndex(m_site.Name).ToString() + '/' + "ROOT";
-			string strRootSite = m_w3svcPath + '/' + 1.ToString() + '/' + "ROOT" + '/' + m_site.Name;
+			string strRootSite = m_w3svcPath + '/' + "1" + '/' + "ROOT" + '/' + m_site.Name;
 			if (Operation == "Add")
 			{
 				if (Array.IndexOf(config.DefaultDocument.Split(','), ConfigValue).Equals(-1))
 				{
-					config.DefaultDocument = config.DefaultDocument + ',' + ConfigValue.ToString();
+					config.DefaultDocument = config.DefaultDocument + ',' + ConfigValue;
 					nvp.Add("DefaultDoc",config.DefaultDocument);
 					m_eblib_RemoteObject.SetMetaProperties(strSite,nvp); 
 					m_eblib_RemoteObject.SetMetaProperties(strRootSite,nvp);
@@ -74,7 +74,7 @@ namespace Minonex.Services.w3svc.Backend
 			{
 				if (!Array.IndexOf(config.DefaultDocument.Split(','), ConfigValue).Equals(-1))
 				{
-					config.DefaultDocument = ("," + config.DefaultDocument + ",").Replace("," + ConfigValue.ToString() + ",", ",").Trim(',');
+					config.DefaultDocument = ("," + config.DefaultDocument + ",").Replace("," + ConfigValue + ",", ",").Trim(',');
 					nvp.Add("DefaultDoc",config.DefaultDocument);
 					m_eblib_RemoteObject.SetMetaProperties(strSite,nvp);
 					m_eblib_RemoteObject.SetMetaProperties(strRootSite,nvp);
@@ -561,7 +561,7 @@ namespace Minonex.Services.w3svc.Backend
 			const int SITE_LOG = 6;
 			const int LOG_TYPE = 7;
 			const int SITE_MAX_CONNECTIONS = 8;
-			const int CONNECTION_STRING = 9;
+			const int CONNECTION_TIMEOUT = 9;
 			const int LOGGING_HITS = 10;
 			const int REVERSE_DNS = 11;
 			const int ENABLE_BW_QUOTA = 12;
@@ -588,7 +588,7 @@ namespace Minonex.Services.w3svc.Backend
 				fieldIndices.Add("SiteLogs", SITE_LOG);
 				fieldIndices.Add("LogType", LOG_TYPE);
 				fieldIndices.Add("MaxConnections", SITE_MAX_CONNECTIONS);
-				fieldIndices.Add("Timeout", CONNECTION_STRING);
+				fieldIndices.Add("Timeout", CONNECTION_TIMEOUT);
 				fieldIndices.Add("Hits", LOGGING_HITS);
 				fieldIndices.Add("ReverseDNS", REVERSE_DNS);
 				fieldIndices.Add("EnableBWQuota", ENABLE_BW_QUOTA);
@@ -607,7 +607,7 @@ namespace Minonex.Services.w3svc.Backend
 
 			// first update the config
 			Hashtable ht = new Hashtable();
-			bool sslchanged = false;
+			bool poolchanged = false;
 			bool shsslchanged = false;
 			bool logchanged = false;
 			ActionLog.Info(Localize("MSGID_WVH_27EA0170"), m_site.Name);
@@ -685,7 +685,7 @@ namespace Minonex.Services.w3svc.Backend
 						ht.Add("MaxConnections", config.MaxConnections);
 						break;
 
-					case CONNECTION_STRING:
+					case CONNECTION_TIMEOUT:
 						ht.Add("Timeout", config.Timeout);
 						break;
 
@@ -751,7 +751,7 @@ namespace Minonex.Services.w3svc.Backend
 							throw new Exception("Microsoft .NET applications are supported only for dedicated pool sites");
 						}
 						ht.Add("IISApplProtection", config.IISApplProtection);
-						sslchanged = true;
+						poolchanged = true;
 						break;
 				}
 			}
@@ -793,7 +793,7 @@ namespace Minonex.Services.w3svc.Backend
 			}
 
 			// and update the config on disk
-			if (sslchanged == true)
+			if (poolchanged == true)
 			{
 				config.AppPoolId = (string)ht["AppPoolId"];
 			}
@@ -945,7 +945,7 @@ namespace Minonex.Services.w3svc.Backend
 
 						CERTOBJLib.IISCertObjClass objIIS = new CERTOBJLib.IISCertObjClass();
 						objIIS.InstanceName = InstName;
-						objIIS.ServerName = servername[0].ToString();
+						objIIS.ServerName = servername[0];
 						try
 						{
 							objIIS.Export(certfile,"<certificate-backup-password>",true,false,false);
@@ -1064,7 +1064,7 @@ namespace Minonex.Services.w3svc.Backend
 
 				CERTOBJLib.IISCertObjClass objIIS = new CERTOBJLib.IISCertObjClass();
 				objIIS.InstanceName = InstName;
-				objIIS.ServerName = servername[0].ToString();
+				objIIS.ServerName = servername[0];
 				try
 				{
 					objIIS.Import(certfile, "<certificate-backup-password>", true, true);
@@ -1074,8 +1074,7 @@ namespace Minonex.Services.w3svc.Backend
 					ActionLog.Warn("Unable to import SSL Certificate. Error: ", e.Message);
 				}
 
-				Hashtable getCertInfo = new Hashtable();
-				getCertInfo = (Hashtable)SSLGetSiteCertInfo();
+				Hashtable getCertInfo = (Hashtable)SSLGetSiteCertInfo();
 				SSLAssignCertificateToSite((byte[])getCertInfo["KeyId"]);
 				SetRequiresSSLFlag(true);
 			}
@@ -1386,7 +1385,7 @@ namespace Minonex.Services.w3svc.Backend
 
 			try
 			{
-				if (mt.Extension.ToString().StartsWith(".") == false)
+				if (mt.Extension.StartsWith(".") == false)
 				{
 					m_RemoteObject.AddMimeMap("." + mt.Extension, mt.Mimetype, config.Index);
 				}
@@ -1409,7 +1408,7 @@ namespace Minonex.Services.w3svc.Backend
 			try
 			{
 				m_RemoteObject.RemoveMimeMap(
-					mt.Extension.ToString(), mt.Mimetype.ToString(), 
+					mt.Extension, mt.Mimetype, 
 					config.Index);
 			}
 			catch (Exception e)
@@ -1431,7 +1430,7 @@ namespace Minonex.Services.w3svc.Backend
 				int count = 0;
 				foreach (IISMimeType el in pvc)
 				{
-					MimeTypeInfo mt = new MimeTypeInfo(el.Extension.ToString() + ',' + el.MimeType.ToString());
+					MimeTypeInfo mt = new MimeTypeInfo(el.Extension + ',' + el.MimeType);
 					ht.Add(count, mt);
 					count = count + 1;
 				}	
@@ -1446,8 +1445,7 @@ namespace Minonex.Services.w3svc.Backend
 
 		private string MapErrorCode(string errorcode)
 		{
-			string TempErrorCode = errorcode;
-			string[] errcarr = TempErrorCode.Split(',');
+			string[] errcarr = errorcode.Split(',');
 			string ActualErrCode;
 
 			if (errcarr.Length == 1)
@@ -1779,9 +1777,7 @@ namespace Minonex.Services.w3svc.Backend
 			for (int i = 0 ; i < ht.Count ; i++)
 			{
 				HostHeaderInfo info = (HostHeaderInfo)ht[i];
-				string temp = info.Name.ToString();
-				bool ReturnValue = temp.Equals(SubDomain);
-				if (ReturnValue == true)
+				if (info.Name.Equals(SubDomain))
 				{
 					return true;
 				}
