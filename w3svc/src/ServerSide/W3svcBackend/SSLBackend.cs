@@ -63,14 +63,12 @@ namespace Minonex.Services.w3svc.Backend
 			SSL.SSLManager SSLRemoteServer = new SSL.SSLManager(strOrgName, intSiteIndex);
 			Hashtable htable = SSLRemoteServer.EnumerateCertForOrganization();
 
-			ArrayList certArray = new ArrayList();
 			Minonex.Lib.WVH.EDictionary retDic = new EDictionary();
 
 			foreach (String certId in htable.Keys)
 			{
 				Hashtable obj = (Hashtable)htable[certId];
 				Minonex.Services.w3svc.W3SVCSSLCertificate objCert = MapFromHashTableToSSLCertificate(obj);
-				certArray.Add(objCert);
 				retDic.Add(certId, objCert);
 			}
 
@@ -85,7 +83,7 @@ namespace Minonex.Services.w3svc.Backend
 
 			Hashtable certHash = new  Hashtable();
 			SSL.SSLManager SSLRemoteServer = new SSL.SSLManager(strOrgName, intSiteIndex);
-			Minonex.Services.w3svc.W3SVCSSLCertificate ReqCert = (Minonex.Services.w3svc.W3SVCSSLCertificate)(object)Minonex.Lib.WVH.EDictionary.EDictionary2Class(ReqProps, new Minonex.Services.w3svc.W3SVCSSLCertificate());			
+			Minonex.Services.w3svc.W3SVCSSLCertificate ReqCert = (Minonex.Services.w3svc.W3SVCSSLCertificate)Minonex.Lib.WVH.EDictionary.EDictionary2Class(ReqProps, new Minonex.Services.w3svc.W3SVCSSLCertificate());			
 			//Map Object properties to Hashtable properties
 			certHash.Add("Country", ReqCert.CountryCode);
 			certHash.Add("State", ReqCert.State);
@@ -108,15 +106,15 @@ namespace Minonex.Services.w3svc.Backend
 			SSLRemoteServer.AssignCertToSite(KeyId);
 			
 			String BindingText = m_siteip + ":443:" ;
-			String m_VirtualFullPath = m_w3svcPath + "/" + intSiteIndex.ToString();
+			String virtualFullPath = m_w3svcPath + "/" + intSiteIndex.ToString();
 
 			ArrayList aBind = new ArrayList();
 			aBind.Add(BindingText);
-			m_minonexServiceBackend.ArrayList2Bindings("w3svc",
+			m_minonexServiceBackend.ArrayList2Bindings(W3SVCConstants.SERVICENAME,
 				intSiteIndex, aBind,
 				"SecureBindings");
 
-			m_minonexServiceBackend.SetProperty(m_VirtualFullPath, "AccessSSLFlags",
+			m_minonexServiceBackend.SetProperty(virtualFullPath, "AccessSSLFlags",
 				8);			
 	}
 		#endregion SSLAssignCertificateToSite
@@ -198,10 +196,10 @@ namespace Minonex.Services.w3svc.Backend
 		{
 			m_SSLManager_RemoteObject.AssignOpenSSLDefaultCertificate(intIndex,strHomedir,orgconfig);
 			string bindingText = "";
-			String m_VirtualFullPath = m_w3svcPath + "/" + intIndex;
+			String virtualFullPath = m_w3svcPath + "/" + intIndex;
 
 			bindingText = strSiteip + ":443:" ;
-			m_minonexServiceBackend.SetProperty(m_VirtualFullPath, "SecureBindings", bindingText);
+			m_minonexServiceBackend.SetProperty(virtualFullPath, "SecureBindings", bindingText);
 		}
 
 		public void SetRequiresSSLFlag(bool newFlag, String strSitename, int intIndex)
@@ -221,17 +219,17 @@ namespace Minonex.Services.w3svc.Backend
 
 			SSL.SSLManager SSLRemoteServer = new SSL.SSLManager(strOrgName, intSiteIndex);
 			SSLRemoteServer.RemoveCertFromSite();
-			String m_VirtualFullPath = m_w3svcPath + "/" + intSiteIndex.ToString();
-			m_minonexServiceBackend.SetProperty(m_VirtualFullPath, "SecureBindings", "");
-			m_minonexServiceBackend.SetProperty(m_VirtualFullPath+"/ROOT", "AccessSSLFlags",0);
+			String virtualFullPath = m_w3svcPath + "/" + intSiteIndex.ToString();
+			m_minonexServiceBackend.SetProperty(virtualFullPath, "SecureBindings", "");
+			m_minonexServiceBackend.SetProperty(virtualFullPath+"/ROOT", "AccessSSLFlags",0);
 		}
 
 		#endregion 
 
 		public void SSLUninstallDefaultCertificate(int intSiteindex)
 		{
-			String m_strPath = m_w3svcPath + "/" + intSiteindex.ToString();
-               m_minonexServiceBackend.SetProperty(m_strPath, "SecureBindings", ""); 
+			String virtualFullPath = m_w3svcPath + "/" + intSiteindex.ToString();
+               m_minonexServiceBackend.SetProperty(virtualFullPath, "SecureBindings", ""); 
 		}
 
 		public void SSLUninstallCertificate(Byte[] KeyId, String strOrgName, int intSiteIndex, String strPath)

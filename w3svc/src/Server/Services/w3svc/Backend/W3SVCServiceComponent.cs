@@ -139,7 +139,7 @@ namespace Minonex.Services.w3svc.Backend
 			else
 				config.ParkedDomainList = config.ParkedDomainList.Replace(",,", ",");
 			DeleteDNSZone(domainname);
-			ActionLog.Info(string.Format(string.Format(Localize("RemoveParkedDomain:: PDList: {0}"),config.ParkedDomainList)));
+			ActionLog.Info(string.Format(Localize("RemoveParkedDomain:: PDList: {0}"),config.ParkedDomainList));
 		} // remove PD
 
 		[SvcMethod(UpdateMode.UNIFY)]
@@ -173,9 +173,7 @@ namespace Minonex.Services.w3svc.Backend
 
 		private bool CheckWorkingDomain(string pd, string workingdomain)
 		{
-			string parkeddomain = pd;
-			string[] fields;
-			fields = parkeddomain.Split(':');
+			string[] fields = pd.Split(':');
 			if (fields[3] == workingdomain)
 				return true;
 			else 

@@ -157,17 +157,13 @@ namespace Minonex.Services.w3svc.Backend
 		[SvcMethod(UpdateMode.UNIFY)]
 		public EDictionary GetApplicationPoolList()
 		{
-			Hashtable props;
-			props  = m_RemoteObject.GetApplicationPoolList();
-			return (EDictionary) props;
+			return (EDictionary)m_RemoteObject.GetApplicationPoolList();
 		}
 		
 		[SvcMethod(UpdateMode.UNIFY)]
 		public EDictionary GetApplicationPoolProperties(string poolname)
 		{
-			Hashtable props;
-			props  = m_RemoteObject.GetApplicationPoolProperties(poolname);
-			return (EDictionary) props;
+			return (EDictionary)m_RemoteObject.GetApplicationPoolProperties(poolname);
 		}
 		
 		[SvcMethod(UpdateMode.UNIFY)]
