@@ -79,7 +79,7 @@ namespace UpdateConfig
 					{
 						string strnewSOAP;
 						bool f;
-						ModifySOAP_Bool(ht[key.ToString()].ToString(), configitem, Convert.ToBoolean(newvalue), out strnewSOAP, out f);
+						ModifySOAP_Bool(ht[key].ToString(), configitem, Convert.ToBoolean(newvalue), out strnewSOAP, out f);
 						if (f == true)
 							{
 								h.Add(key, strnewSOAP);
@@ -107,8 +107,7 @@ namespace UpdateConfig
 
 				// we need this to deserialize the SOAP data
 
-				Hashtable myht = null;
-				myht = new Hashtable();
+				Hashtable myht = new Hashtable();
 
 				SoapFormatter formatter = new SoapFormatter();
 
@@ -133,22 +132,18 @@ namespace UpdateConfig
 
 				// do the processing
 
-				string my_item = configitem;
-
-				if (myht[my_item] != null)
+				if (myht[configitem] != null)
 				{
-					if ((bool)myht[my_item] != newvalue)
+					if ((bool)myht[configitem] != newvalue)
 					{
-						myht[my_item] = newvalue;
+						myht[configitem] = newvalue;
 
 						// we update Boolean in 'ht'
 						// transform Hashtable back to
 						// SOAP and do the update in the database
 
 						DictionaryEntry[] e = (DictionaryEntry[])(new ArrayList(myht).ToArray(typeof(DictionaryEntry)));
-						Object dict = null;
-
-						dict = e;
+						Object dict = e;
 
 						MemoryStream out_stream = new MemoryStream();
 

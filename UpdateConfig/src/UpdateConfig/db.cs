@@ -26,12 +26,12 @@ namespace UpdateConfig
 		{
 			// the table needs to have an integer primary key
 
-			SqlConnection m_conn = new SqlConnection();
-			m_conn.ConnectionString = m_connectionstring;
+			SqlConnection conn = new SqlConnection();
+			conn.ConnectionString = m_connectionstring;
 			
-			SqlCommand m_cmd = m_conn.CreateCommand();
-			m_cmd.CommandType = CommandType.Text;
-			m_cmd.CommandText = "select " + primarykey + "," + field + " from " + table ;
+			SqlCommand cmd = conn.CreateCommand();
+			cmd.CommandType = CommandType.Text;
+			cmd.CommandText = "select " + primarykey + "," + field + " from " + table ;
 		
 			Hashtable result = new Hashtable();
 
@@ -40,7 +40,7 @@ namespace UpdateConfig
 			
 			try
 				{
-					m_conn.Open();  
+					conn.Open();  
 				}
 			catch(Exception e)
 				{
@@ -51,7 +51,7 @@ namespace UpdateConfig
 
 			try
 			{
-				SqlDataReader reader=m_cmd.ExecuteReader();
+				SqlDataReader reader=cmd.ExecuteReader();
 
 		
 				while (reader.Read())
@@ -64,7 +64,7 @@ namespace UpdateConfig
 				throw new Exception ("Error while retrieving value from database: " + e.Message);
 			}
 
-			m_conn.Close();
+			conn.Close();
 			return result;
 
 		}
@@ -74,23 +74,23 @@ namespace UpdateConfig
 			// creates an SQL statement for each member of Hastable data
 			// and doing an update to the database
 
-			SqlConnection m_conn = new SqlConnection();
-			m_conn.ConnectionString = m_connectionstring;
+			SqlConnection conn = new SqlConnection();
+			conn.ConnectionString = m_connectionstring;
 			
-			m_conn.Open();  
+			conn.Open();  
 
-			SqlCommand m_cmd = m_conn.CreateCommand();
-			m_cmd.CommandType = CommandType.Text;
+			SqlCommand cmd = conn.CreateCommand();
+			cmd.CommandType = CommandType.Text;
 
 			foreach (string item in data.Keys)
 			{
-				m_cmd.CommandText =  "Update " + table + " set " + field + "=@value where " + primarykey + "=@key";
-				m_cmd.Parameters.Clear();
-				m_cmd.Parameters.AddWithValue("@value", data[item].ToString());
-				m_cmd.Parameters.AddWithValue("@key", item.ToString());
-				m_cmd.ExecuteNonQuery();
+				cmd.CommandText =  "Update " + table + " set " + field + "=@value where " + primarykey + "=@key";
+				cmd.Parameters.Clear();
+				cmd.Parameters.AddWithValue("@value", data[item].ToString());
+				cmd.Parameters.AddWithValue("@key", item);
+				cmd.ExecuteNonQuery();
 			}
-		m_conn.Close();
+		conn.Close();
 		}
 
 	}
