@@ -83,7 +83,6 @@ namespace Backend.Tests
 			Assert.Equal(-1, new Minonex.Services.w3svc.w3svcBackendServer().GetSiteIndex("provision.test"));
 		}
 
-		// job 11
 		[Fact]
 		public void StopAndStartTheSiteWithItsSubDomains()
 		{
@@ -121,7 +120,6 @@ namespace Backend.Tests
 			Assert.Equal("web1.example.test:sitepdhost.site.test:pd-kept.site.test:sitepd.site.test", Items("call sc ListParkedDomains sitepd.site.test"));
 		}
 
-		// job 12
 		[Fact]
 		public void UpdateItemsSetsTheSiteItsSubDomainsAndItsSharedSslDir()
 		{
@@ -177,7 +175,6 @@ namespace Backend.Tests
 			Run("set vsc EnableDotNet=true");
 		}
 
-		// job 13
 		[Fact]
 		public void UsageIsTheSubDomainCount()
 		{
@@ -187,7 +184,6 @@ namespace Backend.Tests
 			Assert.Equal(1, quotas[0].usage);
 		}
 
-		// job 14
 		[Fact]
 		public void ExportThenImportIntoANewSiteBringsItBack()
 		{
@@ -214,7 +210,6 @@ namespace Backend.Tests
 			Assert.Equal("siteexp.site.test", Dict("call vsc SSLGetSiteCertInfo")["CommonName"]);
 		}
 
-		// job 15
 		[Fact]
 		public void VirtualDirectoriesAreMadeListedMovedAndRemoved()
 		{
@@ -242,7 +237,6 @@ namespace Backend.Tests
 			Assert.Equal("docs", Items("call vsc ListVirtualDirectory \"\""));
 		}
 
-		// job 16
 		[Fact]
 		public void DomainAliasesAreAddedEditedAndRemoved()
 		{
@@ -264,7 +258,6 @@ namespace Backend.Tests
 			Run("call vsc AddHostHeader Port=65535;Name=a.siteport.test");
 		}
 
-		// job 17
 		[Fact]
 		public void MimeTypesAreAddedListedAndRemoved()
 		{
@@ -276,7 +269,6 @@ namespace Backend.Tests
 			Assert.Equal("image/svg+xml", Items("call vsc ListMimeType", "Mimetype"));
 		}
 
-		// job 18
 		[Fact]
 		public void CustomErrorsComeFromAnUploadedFileAUrlOrTheDefault()
 		{
@@ -294,7 +286,6 @@ namespace Backend.Tests
 			Assert.Equal("FILE FILE FILE FILE URL", Items("call vsc ListCustomErrors", "m_MessageType"));
 		}
 
-		// job 19
 		[Fact]
 		public void TheLogScheduleIsSetAndRead()
 		{
@@ -306,7 +297,6 @@ namespace Backend.Tests
 			Assert.IsType<CatchAllW3SvcException>(Error("call vsc SetLogSchedule " + other + " 3 5"));
 		}
 
-		// job 20
 		[Fact]
 		public void SubDomainsAreCreatedListedEditedAndDeleted()
 		{
@@ -359,7 +349,6 @@ namespace Backend.Tests
 			Assert.Equal(0, Cfg("CurrentSubDomainCount"));
 		}
 
-		// job 21
 		[Fact]
 		public void ACertificateIsRequestedInstalledAssignedRemovedAndUninstalled()
 		{
@@ -386,7 +375,6 @@ namespace Backend.Tests
 			Assert.Empty(Dict("call vsc SSLEnumerateCertificateForSite"));
 		}
 
-		// job 22
 		[Fact]
 		public void OtherPlugInsSetDefaultDocumentsCapBandwidthAndResetPermissions()
 		{

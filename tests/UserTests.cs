@@ -16,7 +16,6 @@ namespace Backend.Tests
 			return ((VirtualServiceComponentUser)users[users.Count - 1]).Data.config.map;
 		}
 
-		// job 23
 		[Fact]
 		public void ProvisionGivesTheUserAnAnonymousUserAUrlAndAWebSpace()
 		{
@@ -34,7 +33,6 @@ namespace Backend.Tests
 			Assert.False(Directory.Exists(Root("siteuser") + "/ann"));
 		}
 
-		// job 24
 		[Fact]
 		public void ExportThenImportBringsBackTheUsersFiles()
 		{
