@@ -61,6 +61,7 @@ namespace UpdateConfig
 			}
 			catch (Exception e)
 			{
+				conn.Close();
 				throw new Exception ("Error while retrieving value from database: " + e.Message);
 			}
 
@@ -82,15 +83,21 @@ namespace UpdateConfig
 			SqlCommand cmd = conn.CreateCommand();
 			cmd.CommandType = CommandType.Text;
 
-			foreach (string item in data.Keys)
+			try
 			{
-				cmd.CommandText =  "Update " + table + " set " + field + "=@value where " + primarykey + "=@key";
-				cmd.Parameters.Clear();
-				cmd.Parameters.AddWithValue("@value", data[item].ToString());
-				cmd.Parameters.AddWithValue("@key", item);
-				cmd.ExecuteNonQuery();
+				foreach (string item in data.Keys)
+				{
+					cmd.CommandText =  "Update " + table + " set " + field + "=@value where " + primarykey + "=@key";
+					cmd.Parameters.Clear();
+					cmd.Parameters.AddWithValue("@value", data[item].ToString());
+					cmd.Parameters.AddWithValue("@key", item);
+					cmd.ExecuteNonQuery();
+				}
 			}
-		conn.Close();
+			finally
+			{
+				conn.Close();
+			}
 		}
 
 	}
