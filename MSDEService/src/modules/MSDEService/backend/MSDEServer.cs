@@ -216,9 +216,10 @@ namespace Minonex.Services.MSDE.backend
 
 		private void AddDeleteJob(string dbname)
 		{
+			SqlConnection conn = null;
 			try
 			{
-				SqlConnection conn = new SqlConnection("Initial Catalog=msdb;Data Source=(local);Trusted_Connection=Yes");
+				conn = new SqlConnection("Initial Catalog=msdb;Data Source=(local);Trusted_Connection=Yes");
 				conn.Open();
 
 				ExecuteQuery("EXEC sp_add_job @job_name = '" + SqlLiteral(dbname) + "',@enabled = 1,@description = '" + SqlLiteral(dbname) + "',@delete_level = 1", conn);
@@ -230,6 +231,11 @@ namespace Minonex.Services.MSDE.backend
 			catch(Exception e)
 			{
 				Minonex.Lib.Backend.ActionLog.Err("AddDeleteJob failed : " + e.Message);
+			}
+			finally
+			{
+				if (conn != null && conn.State == ConnectionState.Open)
+					conn.Close();
 			}
 		}
 
