@@ -544,6 +544,7 @@ namespace Minonex.Services.w3svc.Backend
 		}
 
 		private static Hashtable fieldIndices = null;
+		private static object fieldIndicesLock = new object();
 
 		/// <summary>
 		/// Update plugin config manually
@@ -575,33 +576,36 @@ namespace Minonex.Services.w3svc.Backend
 			const int IIS_EXEC_PERM = 20;
 			const int IIS_POOL_TYPE = 21;
 
-			if (fieldIndices == null)
+			lock (fieldIndicesLock)
 			{
-				#region populate Hashtable fieldIndices
-				fieldIndices = new Hashtable();
-				fieldIndices.Add("EnableDotNet", ENABLE_DOTNET);
-				fieldIndices.Add("SSI", SSI);
-				fieldIndices.Add("DefaultSSL", DEFAULT_SSL);
-				fieldIndices.Add("SSL", SSL);
-				fieldIndices.Add("SharedSSL", SHAREDSSL);
-				fieldIndices.Add("SharedSSLHost", SHAREDSSLHOST);
-				fieldIndices.Add("SiteLogs", SITE_LOG);
-				fieldIndices.Add("LogType", LOG_TYPE);
-				fieldIndices.Add("MaxConnections", SITE_MAX_CONNECTIONS);
-				fieldIndices.Add("Timeout", CONNECTION_TIMEOUT);
-				fieldIndices.Add("Hits", LOGGING_HITS);
-				fieldIndices.Add("ReverseDNS", REVERSE_DNS);
-				fieldIndices.Add("EnableBWQuota", ENABLE_BW_QUOTA);
-				fieldIndices.Add("DocEnableDefault", DEFAULT_DOCUMENT_ENABLE);
-				fieldIndices.Add("DefaultDocument", DEFAULT_DOCUMENT);
-				fieldIndices.Add("DocEnableFooter", FOOTER_ENABLE);
-				fieldIndices.Add("DocFooterFile", FOOTER_NAME);
-				fieldIndices.Add("IISPermRead", IIS_READ_PERM);
-				fieldIndices.Add("IISPermWrite", IIS_WRITE_PERM);
-				fieldIndices.Add("IISPermDirectoryBrowsing", IIS_DIR_PERM);
-				fieldIndices.Add("IISPermExec", IIS_EXEC_PERM);
-				fieldIndices.Add("IISApplProtection", IIS_POOL_TYPE);
-				#endregion
+				if (fieldIndices == null)
+				{
+					#region populate Hashtable fieldIndices
+					fieldIndices = new Hashtable();
+					fieldIndices.Add("EnableDotNet", ENABLE_DOTNET);
+					fieldIndices.Add("SSI", SSI);
+					fieldIndices.Add("DefaultSSL", DEFAULT_SSL);
+					fieldIndices.Add("SSL", SSL);
+					fieldIndices.Add("SharedSSL", SHAREDSSL);
+					fieldIndices.Add("SharedSSLHost", SHAREDSSLHOST);
+					fieldIndices.Add("SiteLogs", SITE_LOG);
+					fieldIndices.Add("LogType", LOG_TYPE);
+					fieldIndices.Add("MaxConnections", SITE_MAX_CONNECTIONS);
+					fieldIndices.Add("Timeout", CONNECTION_TIMEOUT);
+					fieldIndices.Add("Hits", LOGGING_HITS);
+					fieldIndices.Add("ReverseDNS", REVERSE_DNS);
+					fieldIndices.Add("EnableBWQuota", ENABLE_BW_QUOTA);
+					fieldIndices.Add("DocEnableDefault", DEFAULT_DOCUMENT_ENABLE);
+					fieldIndices.Add("DefaultDocument", DEFAULT_DOCUMENT);
+					fieldIndices.Add("DocEnableFooter", FOOTER_ENABLE);
+					fieldIndices.Add("DocFooterFile", FOOTER_NAME);
+					fieldIndices.Add("IISPermRead", IIS_READ_PERM);
+					fieldIndices.Add("IISPermWrite", IIS_WRITE_PERM);
+					fieldIndices.Add("IISPermDirectoryBrowsing", IIS_DIR_PERM);
+					fieldIndices.Add("IISPermExec", IIS_EXEC_PERM);
+					fieldIndices.Add("IISApplProtection", IIS_POOL_TYPE);
+					#endregion
+				}
 			}
 			#endregion
 
@@ -838,7 +842,7 @@ namespace Minonex.Services.w3svc.Backend
 			}
 			catch (Exception e)
 			{
-				ActionLog.Warn("Unable to export virtual directories. Error: ", e.Message);
+				ActionLog.Warn("Unable to export virtual directories. Error: {0}", e.Message);
 			}
 			#endregion
 			#region Exporting Subdomains
@@ -849,7 +853,7 @@ namespace Minonex.Services.w3svc.Backend
 			}
 			catch (Exception e)
 			{
-				ActionLog.Warn("Unable to export subdomains. Error: ", e.Message);
+				ActionLog.Warn("Unable to export subdomains. Error: {0}", e.Message);
 			}
 			#endregion
 			#region Exporting Domain Aliases
@@ -860,7 +864,7 @@ namespace Minonex.Services.w3svc.Backend
 			}
 			catch (Exception e)
 			{
-				ActionLog.Warn("Unable to export domain aliases. Error: ", e.Message);
+				ActionLog.Warn("Unable to export domain aliases. Error: {0}", e.Message);
 			}
 			#endregion
 			#region Exporting Log Schedule Settings
@@ -873,7 +877,7 @@ namespace Minonex.Services.w3svc.Backend
 				}
 				catch (Exception e)
 				{
-					ActionLog.Warn("Unable to export log schedule. Error: ", e.Message);
+					ActionLog.Warn("Unable to export log schedule. Error: {0}", e.Message);
 				}
 			}
 			#endregion
@@ -885,7 +889,7 @@ namespace Minonex.Services.w3svc.Backend
 			}
 			catch (Exception e)
 			{
-				ActionLog.Warn("Unable to export mime types. Error: ", e.Message);
+				ActionLog.Warn("Unable to export mime types. Error: {0}", e.Message);
 			}
 			#endregion
 			#region Export FileSystem Data (WWWROOT directory)
@@ -924,7 +928,7 @@ namespace Minonex.Services.w3svc.Backend
 			}
 			catch (Exception e)
 			{
-				ActionLog.Warn("Unable to export file system data. Error: ", e.Message);
+				ActionLog.Warn("Unable to export file system data. Error: {0}", e.Message);
 			}
 			#endregion
 			#region Export the SSL Certificate
@@ -952,7 +956,7 @@ namespace Minonex.Services.w3svc.Backend
 						}
 						catch (Exception e)
 						{
-							ActionLog.Warn("Unable to export SSL Certificate. Error: ", e.Message);
+							ActionLog.Warn("Unable to export SSL Certificate. Error: {0}", e.Message);
 						}
 					}
 
@@ -1071,7 +1075,8 @@ namespace Minonex.Services.w3svc.Backend
 				}
 				catch (Exception e)
 				{
-					ActionLog.Warn("Unable to import SSL Certificate. Error: ", e.Message);
+					ActionLog.Warn("Unable to import SSL Certificate. Error: {0}", e.Message);
+					return;
 				}
 
 				Hashtable getCertInfo = (Hashtable)SSLGetSiteCertInfo();

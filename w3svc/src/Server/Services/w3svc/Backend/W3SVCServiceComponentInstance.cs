@@ -132,10 +132,12 @@ namespace Minonex.Services.w3svc.Backend
 			catch (System.Runtime.Remoting.RemotingException)
 			{
 				ActionLog.Err(string.Format(Localize("MSGID_WVH_3B76EEE2"), Data.ServerName));
+				throw;
 			}
 			catch (System.MemberAccessException)
 			{
 				ActionLog.Err(string.Format(Localize("MSGID_WVH_3B76EEE2"), Data.ServerName));
+				throw;
 			}
 		}
 

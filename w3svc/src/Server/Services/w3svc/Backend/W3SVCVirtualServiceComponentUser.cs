@@ -127,7 +127,7 @@ namespace Minonex.Services.w3svc.Backend
             }
             catch (Exception e)
             {
-                ActionLog.Warn("Unable to export file system data. Error: ", e.Message);
+                ActionLog.Warn("Unable to export file system data. Error: {0}", e.Message);
             }
         }
 
