@@ -57,6 +57,7 @@ namespace Minonex.Example
 			RegistryKey key = Registry.LocalMachine.CreateSubKey(Constants.SDPKEY);
 			key.SetValue(name, value);
 			key.Flush();
+			key.Close();
 		}
 
 		// Runs one command line and prints its result, or the error that it threw.
